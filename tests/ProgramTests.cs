@@ -1,0 +1,86 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Xml.Serialization;
+
+using Instrument;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs the built program under mono with its own home folder and a settings file whose runs
+    /// take 2 seconds.
+    /// </summary>
+    public class ProgramTests : IDisposable
+    {
+        private readonly string _home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly string _settingsFile;
+
+        public ProgramTests()
+        {
+            var dataPath = Path.Combine(_home, "data", "PM1406ScreeningLevel");
+            Directory.CreateDirectory(dataPath);
+            _settingsFile = Path.Combine(dataPath, "PM1406ScreeningLevel.xml");
+            using (var writer = new StreamWriter(_settingsFile))
+            {
+                new XmlSerializer(typeof(MySettings)).Serialize(writer, new MySettings(false) {ScreeningTime = 2});
+            }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_home, true);
+        }
+
+        private string Run(int exitCode, string device, string arguments)
+        {
+            var start = new ProcessStartInfo("mono", "PM1406ScreeningLevel.exe " + arguments)
+                        {
+                            WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                            UseShellExecute = false,
+                            RedirectStandardOutput = true
+                        };
+            start.EnvironmentVariables["PM1406_DEVICE"] = device;
+            start.EnvironmentVariables["HOME"] = _home;
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(_home, "data");
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(exitCode == process.ExitCode, output);
+                return output;
+            }
+        }
+
+        [Fact]
+        public void MeasureNeedsTheBackgroundThatBkgStores()
+        {
+            Assert.Contains("background must be measured first", Run(1, "background.txt", "measure 1"));
+
+            Run(0, "background.txt", "bkg");
+            MySettings settings;
+            using (var reader = File.OpenText(_settingsFile))
+            {
+                settings = (MySettings) new XmlSerializer(typeof(MySettings)).Deserialize(reader);
+            }
+            Assert.Equal(9, settings.BkgValueCs);
+            Assert.Equal(9, settings.BkgValueK);
+            Assert.Equal(2u, settings.BkgTime);
+
+            var output = Run(0, "sample.txt", "measure 1");
+            // (9 - exp(-0.043) * 9) / 0.00323: the sample's window rates are 1.02, which count 1 a second over 2 seconds.
+            Assert.Contains("Cs-137: 117.27", output);
+            Assert.Contains("K-40: 0 Bq/kg", output);
+        }
+
+        [Fact]
+        public void LangStoresTheLanguage()
+        {
+            Run(0, "", "lang ja");
+            Assert.Contains("JAPAN (ja)", Run(0, "", "lang"));
+            Assert.Contains("ENGLISH (en)", Run(0, "", "lang en"));
+            Assert.Contains("ENGLISH (en)", Run(0, "", "lang"));
+        }
+    }
+}
