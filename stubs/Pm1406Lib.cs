@@ -82,17 +82,13 @@ namespace Pm1406Library
         }
 
         /// <summary>
-        /// The cumulative spectrum: each channel's rate times the whole seconds since StartSpectrum;
-        /// bRestart starts the accumulation again after this read.
+        /// The cumulative spectrum: each channel's rate times the whole seconds since StartSpectrum.
+        /// The program only passes false, which the stand-in does not look at.
         /// </summary>
-        public SpectrumDataBase ReadSpectrum(bool bRestart)
+        public SpectrumDataBase ReadSpectrum(bool bReset)
         {
             var device = GetDeviceInfo();
             var time = (_spectrumStarted == null) ? 0 : (uint) (DateTime.Now - _spectrumStarted.Value).TotalSeconds;
-            if (bRestart)
-            {
-                _spectrumStarted = DateTime.Now;
-            }
             return new SpectrumDataBase
                    {
                        Data = device["rates"].First().Select(rate => (uint) (rate * time)).ToArray(),
