@@ -58,8 +58,9 @@ namespace Instrument
             }
 
             // A thread that is still alive is reused, so calling Start twice never runs two
-            // pollers for one instance.
-            if ((_thrFinderThread == null) || !_thrFinderThread.IsAlive)
+            // pollers for one instance. The field is read once, as the worker clears it at its end.
+            Thread thread = _thrFinderThread;
+            if ((thread == null) || !thread.IsAlive)
             {
                 _thrFinderThread = new Thread(Execute)
                                        {
@@ -71,20 +72,22 @@ namespace Instrument
 
         public void Stop()
         {
-            if ((_thrFinderThread != null) && _thrFinderThread.IsAlive)
+            Thread thread = _thrFinderThread;
+            if ((thread != null) && thread.IsAlive)
             {
                 // Abort raises ThreadAbortException in Execute, which is swallowed there, so the
                 // handler is not raised for a stop.
-                _thrFinderThread.Abort();
+                thread.Abort();
             }
         }
 
         public void WaitFor()
         {
-            if ((_thrFinderThread == null) || !_thrFinderThread.IsAlive)
+            Thread thread = _thrFinderThread;
+            if ((thread == null) || !thread.IsAlive)
                 return;
 
-            _thrFinderThread.Join();
+            thread.Join();
         }
 
         private void Execute()
@@ -117,7 +120,8 @@ namespace Instrument
                 // Any other failure is reported once as not found and ends the thread.
                 EventFound(null, new FinderEventArgs(false));
             }
-            _thrFinderThread = null;
+            // Cleared only while it is still this thread, so a newer thread's reference stays.
+            Interlocked.CompareExchange(ref _thrFinderThread, null, Thread.CurrentThread);
         }
     }
 }
