@@ -124,6 +124,13 @@ namespace Tests
             Assert.Equal(27, harchometer.GetCps(MeasValue.MeasValueK40));
             WaitFor(() => harchometer.State == Estate.EstateReady, 5);
             Assert.Equal(Estate.EstateReady, harchometer.State);
+
+            // Close right after Stop: the checker that Stop asked for must not start afterwards.
+            harchometer.Start(Estate.EstateBkg);
+            harchometer.Stop();
+            harchometer.Close();
+            Thread.Sleep(1000);
+            Assert.Equal(Estate.EstateBkg, harchometer.State);
         }
 
         [Fact]

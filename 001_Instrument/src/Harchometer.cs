@@ -94,6 +94,7 @@ namespace Instrument
         /// itself.
         /// </summary>
         private volatile bool _waitstop;
+        private readonly object _waitstopLock = new object();
 
         /// <summary>
         /// Starts the process from a helper thread that first joins any run still in progress,
@@ -108,7 +109,11 @@ namespace Instrument
             Thread thrWaitStop = new Thread(() =>
                                                 {
                                                     process.WaitFor();
-                                                    process.Start(bInit);
+                                                    lock (_waitstopLock)
+                                                    {
+                                                        if (!_waitstop)
+                                                            process.Start(bInit);
+                                                    }
                                                 })
                                      {
                                          Name = ToString()
@@ -216,12 +221,12 @@ namespace Instrument
         public double Density { get;set; }
 
         /// <summary>
-        /// Only stops the threads; a helper thread already inside StartProcess can still start one
-        /// process.
+        /// Stops the threads; a helper thread already inside StartProcess starts nothing after this.
         /// </summary>
         public void Close()
         {
-            _waitstop = true;
+            lock (_waitstopLock)
+                _waitstop = true;
 
             _checker.Stop();
             _connector.Stop();
