@@ -59,11 +59,7 @@ namespace Tests
             Assert.Contains("background must be measured first", Run(1, "background.txt", "measure 1"));
 
             Run(0, "background.txt", "bkg");
-            MySettings settings;
-            using (var reader = File.OpenText(_settingsFile))
-            {
-                settings = (MySettings) new XmlSerializer(typeof(MySettings)).Deserialize(reader);
-            }
+            var settings = ReadSettings();
             Assert.Equal(9, settings.BkgValueCs);
             Assert.Equal(9, settings.BkgValueK);
             Assert.Equal(2u, settings.BkgTime);
@@ -72,6 +68,19 @@ namespace Tests
             // (9 - exp(-0.043) * 9) / 0.00323: the sample's window rates are 1.02, which count 1 a second over 2 seconds.
             Assert.Contains("Cs-137: 117.27", output);
             Assert.Contains("K-40: 0 Bq/kg", output);
+
+            // A settings file that cannot be read is written anew with the defaults.
+            File.WriteAllText(_settingsFile, "garbage");
+            Run(1, "sample.txt", "measure 1");
+            Assert.Equal(5400u, ReadSettings().ScreeningTime);
+        }
+
+        private MySettings ReadSettings()
+        {
+            using (var reader = File.OpenText(_settingsFile))
+            {
+                return (MySettings) new XmlSerializer(typeof(MySettings)).Deserialize(reader);
+            }
         }
 
         [Fact]

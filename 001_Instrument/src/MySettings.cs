@@ -36,8 +36,12 @@ namespace Instrument
                                            XmlResolver = null
                                        };
                 XmlSerializer xmlSer = new XmlSerializer(typeof (MySettings));
-                MySettings settings = (MySettings) xmlSer.Deserialize(reader);
-                reader.Close();
+                MySettings settings;
+                // Closed even when the file cannot be read, so Store below can write it anew.
+                using (reader)
+                {
+                    settings = (MySettings) xmlSer.Deserialize(reader);
+                }
 
                 WindowHiCs = settings.WindowHiCs;
                 WindowLoCs = settings.WindowLoCs;
