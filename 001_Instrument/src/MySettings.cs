@@ -160,8 +160,10 @@ namespace Instrument
                 // next start.
                 XmlWriter writer = new XmlTextWriter(GetFileName(), Encoding.Unicode);
                 XmlSerializer xmlSer = new XmlSerializer(typeof (MySettings));
-                xmlSer.Serialize(writer, this);
-                writer.Close();
+                using (writer)
+                {
+                    xmlSer.Serialize(writer, this);
+                }
             }
             catch
             {
