@@ -33,7 +33,11 @@ namespace Tests
             Directory.Delete(_home, true);
         }
 
-        private string Run(int exitCode, string device, string arguments)
+        /// <summary>
+        /// running is called once the program has printed the detector, after it has read the
+        /// settings.
+        /// </summary>
+        private string Run(int exitCode, string device, string arguments, Action running = null)
         {
             var start = new ProcessStartInfo("mono", "PM1406ScreeningLevel.exe " + arguments)
                         {
@@ -46,7 +50,13 @@ namespace Tests
             start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(_home, "data");
             using (var process = Process.Start(start))
             {
-                var output = process.StandardOutput.ReadToEnd();
+                var output = "";
+                while ((running != null) && !output.Contains("Detector") && !process.StandardOutput.EndOfStream)
+                {
+                    output += process.StandardOutput.ReadLine() + "\n";
+                }
+                running?.Invoke();
+                output += process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 Assert.True(exitCode == process.ExitCode, output);
                 return output;
@@ -69,7 +79,15 @@ namespace Tests
             Assert.Contains("Cs-137: 117.27", output);
             Assert.Contains("K-40: 0 Bq/kg", output);
 
+            // A background that cannot be saved is reported as such.
+            Assert.Contains("could not be saved", Run(1, "background.txt", "bkg", () =>
+                                                                                {
+                                                                                    File.Delete(_settingsFile);
+                                                                                    Directory.CreateDirectory(_settingsFile);
+                                                                                }));
+
             // A settings file that cannot be read is written anew with the defaults.
+            Directory.Delete(_settingsFile);
             File.WriteAllText(_settingsFile, "garbage");
             Run(1, "sample.txt", "measure 1");
             Assert.Equal(5400u, ReadSettings().ScreeningTime);

@@ -139,7 +139,7 @@ namespace Instrument
             return (BkgValueCs >= 0) && (BkgTime > 0) && (BkgValueK >= 0);
         }
 
-        public void StoreBackground(UInt32 time, double cpsCs, double cpsK, UInt32[] spe)
+        public bool StoreBackground(UInt32 time, double cpsCs, double cpsK, UInt32[] spe)
         {
             // The earlier caesium background is kept before it is overwritten, then everything is
             // saved at once.
@@ -149,24 +149,27 @@ namespace Instrument
             BkgTime = time;
             BkgSpectrum = spe;
 
-            Store();
+            return Store();
         }
 
-        public void Store()
+        /// <summary>
+        /// Returns false when the file could not be written; the values in memory stay as they are.
+        /// </summary>
+        public bool Store()
         {
             try
             {
-                // Write failures are ignored, so a failed save only shows up as defaults on the
-                // next start.
                 XmlWriter writer = new XmlTextWriter(GetFileName(), Encoding.Unicode);
                 XmlSerializer xmlSer = new XmlSerializer(typeof (MySettings));
                 using (writer)
                 {
                     xmlSer.Serialize(writer, this);
                 }
+                return true;
             }
             catch
             {
+                return false;
             }
         }
 

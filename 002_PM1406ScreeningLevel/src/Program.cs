@@ -65,12 +65,18 @@ namespace PM1406ScreeningLevel
             } while (!harchometer.IsComplete());
             harchometer.Stop();
 
+            var result = 0;
             if (run == Estate.EstateBkg)
             {
-                settings.StoreBackground(harchometer.TimeCurrent, harchometer.GetCps(MeasValue.MeasValueCs137),
-                                         harchometer.GetCps(MeasValue.MeasValueK40), harchometer.Spectrum);
+                var stored = settings.StoreBackground(harchometer.TimeCurrent, harchometer.GetCps(MeasValue.MeasValueCs137),
+                                                      harchometer.GetCps(MeasValue.MeasValueK40), harchometer.Spectrum);
                 Console.WriteLine("Background Cs-137: " + settings.BkgValueCs + " cps, K-40: " + settings.BkgValueK + " cps");
                 Console.WriteLine("Previous background Cs-137: " + harchometer.BkgPrevious + " cps");
+                if (!stored)
+                {
+                    Console.WriteLine("The background could not be saved in " + MySettings.GetFileName());
+                    result = 1;
+                }
             }
             else
             {
@@ -86,7 +92,7 @@ namespace PM1406ScreeningLevel
 
             WaitReady(harchometer);
             harchometer.Close();
-            return 0;
+            return result;
         }
 
         private static void WaitReady(IHarch harchometer)
