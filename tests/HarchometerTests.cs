@@ -162,6 +162,7 @@ namespace Tests
             Assert.Equal("serial 34710", lines[0]);
             Assert.Equal(3 + Channels, lines.Length);
             Assert.Equal("8 400 " + 2 * harchometer.TimeCurrent, lines[3 + 8]);
+            Assert.ThrowsAny<IOException>(() => harchometer.StoreSpectrumToFile(Path.Combine(file, "spectrum.txt")));
         }
 
         [Fact]

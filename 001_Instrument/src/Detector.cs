@@ -254,7 +254,7 @@ namespace Instrument
                 return;
             }
             // Starts as StreamWriter.Null so the catch closes only a writer that was actually
-            // opened.
+            // opened, before the failure is passed on to the caller.
             StreamWriter sw = StreamWriter.Null;
             try
             {
@@ -268,6 +268,7 @@ namespace Instrument
                 {
                     sw.Close();
                 }
+                throw;
             }
         }
     }

@@ -86,7 +86,15 @@ namespace PM1406ScreeningLevel
                 Console.WriteLine("ROI channels: " + string.Join(" ", harchometer.ROI));
                 if (args.Length > 2)
                 {
-                    harchometer.StoreSpectrumToFile(args[2]);
+                    try
+                    {
+                        harchometer.StoreSpectrumToFile(args[2]);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("The spectrum could not be written: " + e.Message);
+                        result = 1;
+                    }
                 }
             }
 
